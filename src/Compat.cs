@@ -306,6 +306,57 @@ namespace AutoSolver
 
         static bool _unityHooked;
 
+        // Marks a push that swapped nothing; _swapList is the one list pushed paths are copied into.
+        static readonly object NoSwap = new object();
+        static readonly List<TileSelection> _swapList = new List<TileSelection>();
+
+        static System.Diagnostics.Stopwatch _beatSw = new System.Diagnostics.Stopwatch(), _memSw = new System.Diagnostics.Stopwatch(),
+            _sliceSw = new System.Diagnostics.Stopwatch(), _powSlice = new System.Diagnostics.Stopwatch(),
+            _wsw = new System.Diagnostics.Stopwatch(), _slice = new System.Diagnostics.Stopwatch(),
+            _psw = new System.Diagnostics.Stopwatch(), _subSlice = new System.Diagnostics.Stopwatch();
+
+        // The Config-screen values as ReadTuning last read them. The frame budget is read before
+        // the first solve, so it starts at its recommended value.
+        static int _tSearchSec, _tScoreSec, _tPowSec, _tFrameMs = 9, _tFreezeMs, _tFreezeBudgetMs, _tConsSec, _tWild, _tMaxWords, _tMemMb;
+        static bool _tSkipFreeze, _tPace, _tFastCheck, _tStopKey, _tSpinner;
+        static int _solveKey;
+        static long _exactStopAt;
+
+        // Per-depth search state, one slot per depth 0..25.
+        static float[] _lastNum = new float[26];
+        static int[] _lenMask = new int[26], _kept = new int[26], _upRun = new int[26], _loRun = new int[26],
+            _low = new int[26], _subUsed = new int[26], _powBucket = new int[26];
+        static string[] _upLast = new string[26], _loLast = new string[26], _brStack = new string[26];
+        static bool[] _wildAtPos = new bool[25];
+
+        static List<string> _dropOpt = new List<string>(), _report = new List<string>();
+        static Dictionary<int, List<string>> _optCache;
+        static Dictionary<long, List<TileSelection>> _powMoves = new Dictionary<long, List<TileSelection>>();
+        static List<Tile> _powTiles = new List<Tile>(), _cons = new List<Tile>(), _consCopy = new List<Tile>();
+        static List<TileSelection> _powSels = new List<TileSelection>();
+        static int _powMaxWord, _minWordLen, _maxWordLen, _bestPoweredIdx, _gCand;
+        static float _lblLaidUnit;
+
+        // Candidates, parallel by index; Prune and ReleaseSolveMemory replace them.
+        static List<List<Tile>> _cTiles = new List<List<Tile>>();
+        static List<List<TileSelection>> _cSels = new List<List<TileSelection>>();
+        static List<List<string>> _cWords = new List<List<string>>();
+        static List<long> _cEst = new List<long>();
+        static List<int[]> _cPlan = new List<int[]>();
+        static List<bool> _cHasEst = new List<bool>();
+        static List<int> _bestIdx = new List<int>();
+        static List<long> _bestRank = new List<long>();
+
+        // The snapshot of game state (see TakeSnapshot), in parallel lists.
+        static List<object> _sObj = new List<object>(), _sVal = new List<object>(), _visited = new List<object>(),
+            _pcObj = new List<object>(), _pcVal = new List<object>();
+        static List<FieldInfo> _sField = new List<FieldInfo>(), _pcField = new List<FieldInfo>();
+        static List<System.Collections.IList> _lObj = new List<System.Collections.IList>();
+        static List<object[]> _lVal = new List<object[]>(), _dKeys = new List<object[]>(), _dVals = new List<object[]>();
+        static List<Array> _aObj = new List<Array>(), _aVal = new List<Array>();
+        static List<System.Collections.IDictionary> _dObj = new List<System.Collections.IDictionary>();
+        static Dictionary<int, List<object>> _seenBuckets = new Dictionary<int, List<object>>();
+
         static float _captureUntil;
         static object _logger;
         static PropertyInfo _logFilter;
@@ -1078,7 +1129,7 @@ namespace AutoSolver
         /// The variable-letter flag comes from the tile itself; wobbly is used only if that call
         /// throws.
         /// </summary>
-        public static TileSelection NewSel(Tile tile, TileSelectionMethod method, bool wobbly, Tile enPassant, int moveDistance)
+        public static TileSelection NewSel(Tile tile, TileSelectionMethod method, bool wobbly, Tile enPassant = null, int moveDistance = 0)
         {
             bool variable = wobbly;
             try
