@@ -1,0 +1,82 @@
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+namespace AutoSolver.Tests
+{
+    /// <summary>The search on its own: trie build, begin, stepped search and finish.</summary>
+    public class SolverTests
+    {
+        static SolverResult Run(EncounterController encounter, int budgetMs = 50)
+        {
+            Solver.SearchState state = Solver.BeginSearch(encounter);
+            Assert.NotNull(state);
+            for (int i = 0; i < 100000 && !Compat.SafeStep(state, budgetMs); i++) { }
+            return Solver.FinishSearch(state);
+        }
+
+        static void BuildTrie()
+        {
+            for (int i = 0; i < 1000 && !Solver.StepTrieBuild(50); i++) { }
+        }
+
+        // Every path of the grid, by hand: the best score of a path that spells a listed word.
+        static long BestByHand(GridData grid, string[] words)
+        {
+            long best = long.MinValue;
+            List<Tile> tiles = grid.GetAvailableTiles();
+            void Walk(List<Tile> path)
+            {
+                string word = string.Concat(path.Select(t => t.Letter)).ToLowerInvariant();
+                if (words.Contains(word)) best = System.Math.Max(best, path.Sum(t => t.Value));
+                Vector2Int at = path[path.Count - 1].GetCoordinates();
+                foreach (Tile next in tiles)
+                {
+                    Vector2Int to = next.GetCoordinates();
+                    if (path.Contains(next) || System.Math.Abs(to.x - at.x) > 1 || System.Math.Abs(to.y - at.y) > 1) continue;
+                    path.Add(next);
+                    Walk(path);
+                    path.RemoveAt(path.Count - 1);
+                }
+            }
+            foreach (Tile t in tiles) Walk(new List<Tile> { t });
+            return best;
+        }
+
+        [Fact]
+        public void FindsTheHighestScoringWordOfTheGrid()
+        {
+            EncounterController encounter = Stage.Scene(new[] { "C A T", "S E R", "D O G" });
+            BuildTrie();
+            SolverResult result = Run(encounter);
+            Assert.NotNull(result);
+            Assert.Equal(BestByHand(encounter.Grid, Stage.Words), result.Score);
+            Assert.Equal(result.Words[0], Stage.Word(result.Tiles));
+            Assert.True(result.SearchComplete);
+        }
+
+        [Fact]
+        public void GridWithNoWordGivesNull()
+        {
+            EncounterController encounter = Stage.Scene(new[] { "Q Z", "X J" });
+            BuildTrie();
+            Assert.Null(Run(encounter));
+        }
+
+        [Fact]
+        public void TrieBuildResumesAcrossSlices()
+        {
+            // Far more words than one slice takes at a zero budget; the word the grid holds comes last.
+            List<string> words = new List<string>();
+            for (int i = 0; i < 5000; i++) words.Add("zq" + (char)('a' + i % 26) + (char)('a' + i / 26 % 26) + (char)('a' + i / 676));
+            words.Add("jump");
+            EncounterController encounter = Stage.Scene(new[] { "J U", "P M" }, words: words, language: DictionaryLanguage.French);
+            int slices = 1;
+            while (!Solver.StepTrieBuild(0)) slices++;
+            Assert.True(slices > 1);
+            SolverResult result = Run(encounter);
+            Assert.Equal("jump", result.Words[0]);
+        }
+    }
+}
