@@ -36,6 +36,8 @@ namespace AutoSolver.Tests
             Directory.CreateDirectory(dir);
             Environment.CurrentDirectory = dir;
             Console.SetOut(Log);
+            // Under MelonLoader, Harmony is loaded before any mod code runs.
+            typeof(HarmonyLib.Harmony).Assembly.GetName();
         }
 
         public static string UserData { get { return Path.Combine(Environment.CurrentDirectory, "UserData"); } }
