@@ -10,7 +10,7 @@ namespace AutoSolver.Tests
 
         static Player WithRack(out Tile s)
         {
-            s = Stage.MakeTile("S");
+            s = new Tile("S", 1);
             return new Player { ConsumableTiles = new[] { s } };
         }
 

@@ -21,29 +21,6 @@ namespace AutoSolver.Tests
             for (int i = 0; i < 1000 && !Solver.StepTrieBuild(50); i++) { }
         }
 
-        // Every path of the grid, by hand: the best score of a path that spells a listed word.
-        static long BestByHand(GridData grid, string[] words)
-        {
-            long best = long.MinValue;
-            List<Tile> tiles = grid.GetAvailableTiles();
-            void Walk(List<Tile> path)
-            {
-                string word = string.Concat(path.Select(t => t.Letter)).ToLowerInvariant();
-                if (words.Contains(word)) best = System.Math.Max(best, path.Sum(t => t.Value));
-                Vector2Int at = path[path.Count - 1].GetCoordinates();
-                foreach (Tile next in tiles)
-                {
-                    Vector2Int to = next.GetCoordinates();
-                    if (path.Contains(next) || System.Math.Abs(to.x - at.x) > 1 || System.Math.Abs(to.y - at.y) > 1) continue;
-                    path.Add(next);
-                    Walk(path);
-                    path.RemoveAt(path.Count - 1);
-                }
-            }
-            foreach (Tile t in tiles) Walk(new List<Tile> { t });
-            return best;
-        }
-
         [Fact]
         public void FindsTheHighestScoringWordOfTheGrid()
         {
@@ -51,7 +28,7 @@ namespace AutoSolver.Tests
             BuildTrie();
             SolverResult result = Run(encounter);
             Assert.NotNull(result);
-            Assert.Equal(BestByHand(encounter.Grid, Stage.Words), result.Score);
+            Assert.Equal(Stage.PathScores(encounter.Grid).Max(), result.Score);
             Assert.Equal(result.Words[0], Stage.Word(result.Tiles));
             Assert.True(result.SearchComplete);
         }

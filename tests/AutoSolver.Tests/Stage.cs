@@ -128,6 +128,28 @@ namespace AutoSolver.Tests
             return Selection();
         }
 
+        /// <summary>By hand: the score of every allowed path of the grid that spells one of the words.</summary>
+        public static List<long> PathScores(GridData grid, Func<List<Tile>, bool> allowed = null)
+        {
+            List<long> scores = new List<long>();
+            List<Tile> tiles = grid.GetAvailableTiles();
+            void Walk(List<Tile> path)
+            {
+                if (Words.Contains(Word(path)) && (allowed == null || allowed(path))) scores.Add(path.Sum(t => t.Value));
+                Vector2Int at = path[path.Count - 1].GetCoordinates();
+                foreach (Tile next in tiles)
+                {
+                    Vector2Int to = next.GetCoordinates();
+                    if (path.Contains(next) || Math.Abs(to.x - at.x) > 1 || Math.Abs(to.y - at.y) > 1) continue;
+                    path.Add(next);
+                    Walk(path);
+                    path.RemoveAt(path.Count - 1);
+                }
+            }
+            foreach (Tile t in tiles) Walk(new List<Tile> { t });
+            return scores;
+        }
+
         public static List<Tile> Selection()
         {
             return UnityEngine.Object.FindFirstObjectByType<TileSelectionManager>().GetTilesFromSelectedTiles();
