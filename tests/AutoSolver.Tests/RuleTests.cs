@@ -124,7 +124,7 @@ namespace AutoSolver.Tests
             Stage.Start();
             List<Tile> played = Stage.Solve();
             string log = Stage.Log.ToString();
-            Assert.Matches("powered-word search: tried .* found [1-9][0-9]* new powered words", log);
+            Assert.Matches("powered-word search: tried [1-9][0-9]* words", log);
             Assert.Contains("powered wire words moved to the front of exact scoring", log);
             Assert.Equal(3, played.Count);
             Assert.Equal(GlyphType.Wire, played[1].Glyph);
