@@ -122,14 +122,10 @@ public class GridData
 public class TileSelection
 {
     public Tile SelectedTile;
-    public TileSelectionMethod Method;
-    public bool IsVariable;
 
     public TileSelection(Tile tile, TileSelectionMethod method, bool isVariable, Tile enPassant, int moveDistance, Vector2Int direction)
     {
         SelectedTile = tile;
-        Method = method;
-        IsVariable = isVariable;
     }
 }
 

@@ -36,8 +36,6 @@ namespace MelonLoader
 
     public class MelonMod
     {
-        public MelonInfoAttribute Info { get; internal set; }
-
         public HarmonyLib.Harmony HarmonyInstance { get; internal set; }
 
         public virtual void OnInitializeMelon()
@@ -56,7 +54,6 @@ namespace MelonLoader
             MelonPreferences.Load();
             MelonInfoAttribute info = assembly.GetCustomAttribute<MelonInfoAttribute>();
             MelonMod mod = (MelonMod)Activator.CreateInstance(info.SystemType);
-            mod.Info = info;
             mod.HarmonyInstance = new HarmonyLib.Harmony(info.Author + "." + info.Name);
             MelonLogger.Msg(info.Name + " v" + info.Version + " by " + info.Author + " loaded.");
             mod.OnInitializeMelon();

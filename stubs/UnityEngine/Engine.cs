@@ -102,18 +102,18 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        public readonly int width, height;
+        readonly int _width, _height;
         byte[] _data;
 
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
-            this.width = width;
-            this.height = height;
+            _width = width;
+            _height = height;
         }
 
         public void LoadRawTextureData(byte[] data)
         {
-            if (data.Length != width * height * 4) throw new ArgumentException("texture data size");
+            if (data.Length != _width * _height * 4) throw new ArgumentException("texture data size");
             _data = data;
         }
 
