@@ -162,15 +162,8 @@ public static class Wires
 {
     static bool IsPowerSource(Tile tile, GridData grid)
     {
-        if (tile.GetGlyphType() == GlyphType.Wire) return false;
-        Vector2Int at = tile.GetCoordinates();
-        for (int dy = -1; dy <= 1; dy++)
-            for (int dx = -1; dx <= 1; dx++)
-            {
-                Tile t = grid.GetTileAtCoordinates(new Vector2Int(at.x + dx, at.y + dy));
-                if (t != null && t.GetGlyphType() == GlyphType.Wire) return true;
-            }
-        return false;
+        return tile.GetGlyphType() != GlyphType.Wire && GridUtility.Singleton.GetValidNextTiles(grid, new List<Tile> { tile }, null, false, null)
+            .Any(next => next.SelectedTile.GetGlyphType() == GlyphType.Wire);
     }
 
     static GridData LiveGrid() { return UnityEngine.Object.FindFirstObjectByType<EncounterController>().GetGridData(); }

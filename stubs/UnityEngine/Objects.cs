@@ -46,7 +46,7 @@ namespace UnityEngine
 
         public static T FindFirstObjectByType<T>() where T : Object
         {
-            return FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
+            return (T)FindFirstObjectByType(typeof(T));
         }
 
         public static Object FindFirstObjectByType(Type type)
