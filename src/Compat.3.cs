@@ -337,9 +337,8 @@ namespace AutoSolver
                 if (_started[w]) wMax = 0;       // a later pass over a tile already started
                 else _started[w] = true;
             }
-            // The remaining budget is the cap minus PowWordStepsStrong minus the active time
-            // already spent, floored at 0.
-            long budget = Math.Max(0L, SearchCapMsV() - PowWordStepsStrong - now);
+            // The remaining budget is the cap minus the active time already spent, floored at 0.
+            long budget = Math.Max(0L, SearchCapMsV() - now);
             int left = Math.Max(wMax, _weightLeft);
             // A first-time start gets budget*weight/left. With budget 8000, wMax 4 and left 16
             // that is 2000ms. A repeat pass gets budget/25. Both are floored at 60ms.

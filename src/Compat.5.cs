@@ -215,7 +215,6 @@ namespace AutoSolver
                             // shared stopwatch. The ranking gets what is left of this call's
                             // budget, and the next call resumes it through the _ranking branch.
                             _slice.Stop(); _phaseMs += _slice.ElapsedMilliseconds;
-                            _ranking = true;
                             StepRanking(Math.Max(1, budgetMs - (int)_slice.ElapsedMilliseconds));
                             return false;
                         }

@@ -901,7 +901,7 @@ namespace AutoSolver
                         catch { }
                         // The token uses money as it stands at this point, so boss order and
                         // whether bosses run before or after the items change the result.
-                        if (PlayerMoney > 0) Bonuses.Add(new WordBonusToken(-penalty * money, false, false));
+                        if (money > 0) Bonuses.Add(new WordBonusToken(-penalty * money, false, false));
                     }
                 }
             }

@@ -55,5 +55,39 @@ namespace AutoSolver.Tests
             SolverResult result = Run(encounter);
             Assert.Equal("jump", result.Words[0]);
         }
+
+        /// <summary>
+        /// Slow in the game's own scorer only (the search's quick estimates use copies of the
+        /// items): quick for the first 60 words, then past the slow-word limit.
+        /// </summary>
+        public class SlowScorer : Item
+        {
+            public static SlowScorer Real;
+            public static int Scored;
+
+            public override void ApplyWordBonus(ScoreCalcVizInfo info, int gridNumber, List<Tile> tiles, List<string> words,
+                List<TileSelection> selections, List<HistoricWord> previousWords, GridData grid, List<Tile> allTiles)
+            {
+                if (ReferenceEquals(this, Real)) System.Threading.Thread.Sleep(++Scored <= 60 ? 5 : 400);
+            }
+        }
+
+        [Fact]
+        public void ScoringThatWouldPassItsCapTakesTheBestEstimatesFirst()
+        {
+            // 1374 paths spell a word of T and A; "ox" scores most but is tried last by length.
+            Player player = new Player();
+            player.Items.Add(SlowScorer.Real = new SlowScorer());
+            SlowScorer.Scored = 0;
+            Stage.Scene(new[] { "T A T A T", "A T A T A", "T A T A T", "A T A T O", "T A T A X" }, player,
+                new[] { "ata", "tat", "atat", "tata", "atata", "tatat", "ox" }, DictionaryLanguage.Spanish);
+            Stage.At(4, 4).Value = 50;
+            // Sixty words at 5ms project past the 5s cap, so the rest is ranked; the first word after
+            // that is slow with no stutter budget left, so it is the last one scored.
+            Stage.Start("ScoringSeconds = 5\nFreezeLimitMs = 300\nStutterBudgetSeconds = 0");
+            List<Tile> played = Stage.Solve();
+            Assert.Contains("ranked by estimate first", Stage.Log.ToString());
+            Assert.Equal("ox", Stage.Word(played));
+        }
     }
 }
