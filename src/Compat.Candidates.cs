@@ -267,7 +267,7 @@ namespace AutoSolver
                 if (_checkErrors <= 2)
                 {
                     string st = e.StackTrace ?? "";
-                    if (st.Length > PowStrongWordsPerStart) st = st.Substring(0, PowStrongWordsPerStart);
+                    if (st.Length > 1200) st = st.Substring(0, 1200);
                     Log("the game's word check threw an error on '" + WordOf(tiles) + "': " + e.GetType().Name + ": " + e.Message + "\n" + st);
                 }
                 if (_validCache != null) _validCache[key] = null;

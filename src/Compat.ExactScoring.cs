@@ -364,9 +364,9 @@ namespace AutoSolver
         {
             int pos = _bestRank.Count;
             while (pos > 0 && _bestRank[pos - 1] < rank) pos--;
-            if (pos >= 25) return;
+            if (pos >= KeepBest) return;
             _bestRank.Insert(pos, rank); _bestIdx.Insert(pos, idx);
-            if (_bestRank.Count > 25) { _bestRank.RemoveAt(25); _bestIdx.RemoveAt(25); }
+            if (_bestRank.Count > KeepBest) { _bestRank.RemoveAt(KeepBest); _bestIdx.RemoveAt(KeepBest); }
         }
 
         /// <summary>
@@ -545,7 +545,7 @@ namespace AutoSolver
             // Resets all consumable state first, so an early return leaves consumable mode off
             // with empty tables.
             _cons.Clear(); _consCopy.Clear(); _consMode = false; _optionsCons = null; _wildCap = 0;
-            _subUsed[0] = 0; for (int q = 0; q < 25; q++) _wildAtPos[q] = false;
+            _subUsed[0] = 0; for (int q = 0; q < MaxLen; q++) _wildAtPos[q] = false;
             try
             {
                 Tile[] raw = _player.ConsumableTiles;
@@ -574,15 +574,15 @@ namespace AutoSolver
                 // merging below never use it.
                 Tile copy = null; try { copy = _cons[c].GetCopy(true); } catch (Exception) { }
                 _consCopy.Add(copy);
-                _consOpt[c] = new List<string>[25];
+                _consOpt[c] = new List<string>[MaxLen];
                 if (copy == null) continue;
                 List<string> letters = ConsumableLetters(copy);
-                for (int p = 0; p < 25; p++)
+                for (int p = 0; p < MaxLen; p++)
                 {
                     // A position counts as wildcard when the copy is a wildcard there for any word
                     // length from p + 1 to 25. An empty option list means any letter, and null
                     // means the position cannot be filled.
-                    bool wild = false; for (int len = p + 1; len <= 25 && !wild; len++) wild = IsWildcardAt(copy, p, len);
+                    bool wild = false; for (int len = p + 1; len <= MaxLen && !wild; len++) wild = IsWildcardAt(copy, p, len);
                     if (wild) { _consWild[c] = true; _consOpt[c][p] = new List<string>(); }
                     else _consOpt[c][p] = (letters.Count > 0) ? letters : null; // null: this consumable cannot fill that word position
                 }
@@ -596,9 +596,9 @@ namespace AutoSolver
             for (int i = 0; i < n; i++)
             {
                 if (!_replaceable[i]) continue;
-                var arr = new List<string>[25];
+                var arr = new List<string>[MaxLen];
                 bool any = false;
-                for (int p = 0; p < 25; p++)
+                for (int p = 0; p < MaxLen; p++)
                 {
                     List<string> baseOpts = _options[i][p];
                     if (baseOpts != null && baseOpts.Count == 0) { arr[p] = baseOpts; continue; } // takes any letter already
@@ -624,7 +624,7 @@ namespace AutoSolver
                 wildCount++;
                 // A position is marked when any wildcard consumable has an empty, any-letter list
                 // there.
-                for (int q = 0; q < 25; q++) if (_consOpt[c][q] != null && _consOpt[c][q].Count == 0) _wildAtPos[q] = true;
+                for (int q = 0; q < MaxLen; q++) if (_consOpt[c][q] != null && _consOpt[c][q].Count == 0) _wildAtPos[q] = true;
             }
             // The number of wildcard substitutions the search may make is the wildcard count,
             // bounded by the configured limit.
@@ -640,7 +640,7 @@ namespace AutoSolver
             // Offers wildcard options only in consumable mode, at marked positions in range, for a
             // replaceable indexed tile, and while the path's running substitution count, kept by
             // OnPushOpt, is below _wildCap.
-            if (!_consMode || _wildCap <= 0 || pos < 0 || pos >= 25 || !_wildAtPos[pos]) return null;
+            if (!_consMode || _wildCap <= 0 || pos < 0 || pos >= MaxLen || !_wildAtPos[pos]) return null;
             int gi;
             if (t == null || !_index.TryGetValue(t, out gi) || !_replaceable[gi]) return null;
             if (_subUsed[pos] >= _wildCap) return null;
@@ -670,7 +670,7 @@ namespace AutoSolver
             if (!_consMode || depth < 0 || depth + 1 >= _subUsed.Length) return;
             int add = 0;
             int gi;
-            if (t != null && _index.TryGetValue(t, out gi) && depth < 25)
+            if (t != null && _index.TryGetValue(t, out gi) && depth < MaxLen)
             {
                 // The stretched position is clamped to 24, the last of the 25 option slots.
                 List<string> allowed = _options[gi][Math.Min(StretchPos(depth), 24)];
@@ -779,7 +779,7 @@ namespace AutoSolver
             // with count 1.
             if (i == gi.Length) { if (j == word.Length) { best = (int[])cur.Clone(); bestCount = used; } return; }
             // Option tables hold 25 positions, so longer paths are dropped.
-            if (i >= 25) return;
+            if (i >= MaxLen) return;
             List<string> own = _options[gi[i]][i];
             cur[i] = -1;
             if (own != null)

@@ -77,7 +77,7 @@ namespace AutoSolver
                     (int)Math.Ceiling(sh));
                 _rgBox.sizeDelta = new Vector2(sw, sh);
                 // Alpha is scaled by frac, so the shield fades in together with the spinner.
-                _rgBoxImg.color = new Color(0.16f, 0.16f, BoxB,
+                _rgBoxImg.color = new Color(BoxR, BoxG, BoxB,
                     BoxA * frac);
             }
 
@@ -876,9 +876,9 @@ namespace AutoSolver
         {
             try
             {
-                // Lines beyond the PowWordStepsStrong limit are dropped silently, so a flood of
+                // Lines beyond the 500th are dropped silently, so a flood of
                 // game errors cannot grow the report without bound.
-                if (_report.Count >= PowWordStepsStrong) return;
+                if (_report.Count >= 500) return;
                 _report.Add(line);
                 // The path is worked out once. If that fails, _reportPath stays null and lines are
                 // kept in memory only.

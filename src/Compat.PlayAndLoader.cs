@@ -18,7 +18,7 @@ namespace AutoSolver
 			if (_subQueue == null)
 			{
 				_subQueue = new List<int[]>();
-				int lim = Math.Min(25, _bestIdx.Count);
+				int lim = Math.Min(SubTop, _bestIdx.Count);
 				for (int s = 0; s < lim; s++) _subQueue.Add(new int[] { _bestIdx[s], s });
 				_subNext = 0; _gCand = -1;
 			}
@@ -308,7 +308,7 @@ namespace AutoSolver
 			_rgUnit = Math.Max(12f, Screen.height / 1080f * 58f);
 			if (_rgTxt != null)
 			{
-				for (int i = 0; i < 8; i++)
+				for (int i = 0; i < RingTiles; i++)
 				{
 					try { if (_rgTxt[i] != null) _rgTxt[i].fontSize = _rgUnit * 0.62f; } catch (Exception) { }
 				}
@@ -345,14 +345,14 @@ namespace AutoSolver
 			_rgBox.pivot     = new Vector2(0.5f, 0.5f);
 			_rgBox.anchoredPosition = new Vector2(0f, 0f);
 			_rgBoxImg = boxGo.AddComponent<RawImage>();
-			_rgBoxImg.color = new Color(0.16f, 0.16f, BoxB, 0f);
+			_rgBoxImg.color = new Color(BoxR, BoxG, BoxB, 0f);
 			_rgBoxImg.raycastTarget = false;
 
 			// 8 title tiles: an edge behind a face, each face holding one letter
-			_rgFace = new RectTransform[8]; _rgEdge = new RectTransform[8];
-			_rgFaceImg = new Image[8]; _rgEdgeImg = new Image[8];
-			_rgTxt = new TMP_Text[8];
-			for (int i = 0; i < 8; i++)
+			_rgFace = new RectTransform[RingTiles]; _rgEdge = new RectTransform[RingTiles];
+			_rgFaceImg = new Image[RingTiles]; _rgEdgeImg = new Image[RingTiles];
+			_rgTxt = new TMP_Text[RingTiles];
+			for (int i = 0; i < RingTiles; i++)
 			{
 				GameObject edgeGo = new GameObject("TileEdge" + i);
 				_rgEdge[i] = edgeGo.AddComponent<RectTransform>(); _rgEdge[i].SetParent(_rgRoot, false);

@@ -302,7 +302,7 @@ namespace AutoSolver
                             for (int j = 0; j < n; j++)
                             {
                                 if (j == i || _tiles[j].GetGlyphType() == GlyphType.Wire) continue;
-                                if (Wires.AreViablePowerSources(_tiles[i], _tiles[j])) { w = 4; break; }
+                                if (Wires.AreViablePowerSources(_tiles[i], _tiles[j])) { w = PowerStartWeight; break; }
                             }
                         }
                     }
@@ -315,7 +315,7 @@ namespace AutoSolver
                 _weightLeft += w;
             }
             if (_powerStarts > 0)
-                Log(_powerStarts + " tiles could start a powered word; they get " + 4 +
+                Log(_powerStarts + " tiles could start a powered word; they get " + PowerStartWeight +
                     "x the search time.");
         }
 
@@ -464,7 +464,7 @@ namespace AutoSolver
             if (!_gridHasWire || !_wireItems || _cMask == null || _tiles == null) return false;
             _marks = 0;
             // Strong Signal limits words to 12 letters; otherwise up to 25.
-            _powMaxWord = _strong ? 12 : 25;
+            _powMaxWord = _strong ? 12 : MaxLen;
             Mark("wire-word search: setting up" + (_strong ? " (Strong Signal: short lists, short time)" : ""));
             Type t = typeof(Compat).Assembly.GetType("AutoSolver.Solver");
             // The word-end flags are read by reflection once and kept.
@@ -548,7 +548,7 @@ namespace AutoSolver
         private static string TileLetters(int i, bool firstOnly)
         {
             System.Text.StringBuilder sb = new System.Text.StringBuilder();
-            int levels = firstOnly ? 1 : 25;
+            int levels = firstOnly ? 1 : MaxLen;
             for (int k = 0; k < levels; k++)
             {
                 List<string> L = _options[i][k];
@@ -592,7 +592,7 @@ namespace AutoSolver
             // Rebuilds the list longest first and stops at _powCap words. With a cap of 200, 150
             // eight-letter words and 300 words of shorter lengths, the 150 come first and 50
             // shorter ones fill the rest.
-            for (int L = 25; L >= 3 && capped.Count < _powCap; L--)
+            for (int L = MaxLen; L >= 3 && capped.Count < _powCap; L--)
                 for (int k = 0; k < result.Count && capped.Count < _powCap; k++)
                     if (result[k].Length == L) capped.Add(result[k]);
             return capped;
@@ -712,11 +712,11 @@ namespace AutoSolver
             int len = tiles.Count;
             // Stops at 25 tiles, or when the stretch position reaches the length limit, which is
             // doubled while lowercase words are tracked.
-            if (len >= 25 || StretchPos(len) >= (_lowOn ? 2 * _maxWordLen : _maxWordLen)) return;
+            if (len >= MaxLen || StretchPos(len) >= (_lowOn ? 2 * _maxWordLen : _maxWordLen)) return;
             List<TileSelection> nexts = null;
             // Moves are cached only for paths of at most 5 tiles. The key encodes the path by its
             // move indices, so words sharing a start reuse the game's answer.
-            bool shallow = len <= 5;       // cheap to keep and useful when they repeat
+            bool shallow = len <= PowMemoDepth;       // cheap to keep and useful when they repeat
             if (!shallow || !_powMoves.TryGetValue(key, out nexts))
             {
                 bool logIt = _powAsks < 4;
@@ -901,7 +901,7 @@ namespace AutoSolver
         // has no matching open one.
         private static string BrApply(string stack, string[] br)
         {
-            // The stack is a string of open glyphs, each followed by '\x01'.
+            // The stack is a string of open glyphs, each followed by BrSep.
             string s = stack ?? "";
             for (int k = 0; k < br.Length; k++)
             {
@@ -911,12 +911,12 @@ namespace AutoSolver
                     if (s.Length == 0) return null;
                     // Finds the separator just before the top entry. For "(\x01[\x01" and close
                     // "]", q is 1, the open is "[", and the stack becomes "(\x01".
-                    int q = s.Length < 2 ? -1 : s.LastIndexOf('\x01', s.Length - 2);
+                    int q = s.Length < 2 ? -1 : s.LastIndexOf(BrSep, s.Length - 2);
                     string open = s.Substring(q + 1, s.Length - q - 2);
                     if (open != Brackets.GetOpenFromClose(g)) return null;
                     s = s.Substring(0, q + 1);
                 }
-                else s += g + '\x01';
+                else s += g + BrSep;
             }
             return s;
         }
@@ -938,28 +938,28 @@ namespace AutoSolver
             if (StretchPos(pos) >= (_lowOn ? 2 * _maxWordLen : _maxWordLen)) return false;
             // The fair-share cut is checked only after the first tile, so a start always begins.
             if (pos >= 1 && FairStartOver()) return false;
-            if (_brOn && pos >= 0 && pos <= 25)
+            if (_brOn && pos >= 0 && pos <= MaxLen)
             {
                 string[] br = BracketsOf(t);
                 // Rejects a tile whose close bracket does not match the open bracket on top of the
                 // stack.
                 if (br != null && BrApply(_brStack[pos], br) == null) return false;
             }
-            if (_ngOn && pos >= 0 && pos <= 25)
+            if (_ngOn && pos >= 0 && pos <= MaxLen)
             {
                 float v = NumOf(t);
                 // Numbers along a path must rise strictly. A tile with no number (NaN) is not
                 // checked.
                 if (!float.IsNaN(v) && !(v > _lastNum[pos])) return false;
             }
-            if (_lenOn && pos >= 0 && pos < 25)
+            if (_lenOn && pos >= 0 && pos < MaxLen)
             {
                 int[] m = NumMaskOf(t);
                 // Rejects the tile when the running length mask, the tile's mask at this position
                 // and AtLeast(pos + 1) have no bit in common.
                 if (m != null && (_lenMask[pos] & m[pos] & AtLeast(pos + 1)) == 0) return false;
             }
-            if (!_lowOn || pos < 0 || pos > 25) return true;
+            if (!_lowOn || pos < 0 || pos > MaxLen) return true;
             // A tile that StretchDrop drops adds no letters, so the lowercase check does not apply
             // to it.
             if (StretchDrop(pos, t)) return true;
@@ -988,7 +988,7 @@ namespace AutoSolver
             {
                 int[] m = NumMaskOf(t);
                 // A tile's options hold for the word's first 25 letters.
-                _lenMask[depth + 1] = (m == null || depth >= 25) ? _lenMask[depth]
+                _lenMask[depth + 1] = (m == null || depth >= MaxLen) ? _lenMask[depth]
                                                                  : (_lenMask[depth] & m[depth]);
             }
             if (_ngOn && depth >= 0 && depth + 1 < _lastNum.Length)

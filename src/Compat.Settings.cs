@@ -566,7 +566,7 @@ namespace AutoSolver
             item.ApplyWordBonus(step, gridNumber, tiles, words, sels, prev, grid, tiles);
         }
 
-        // Active challenge run of a given modifier type (e.g. typeof(ChallengeModifier_AllConsonants)), or null.
+        // Active challenge run of a given modifier type (e.g. typeof(TwoWrongs)), or null.
         public static ChallengeRun ActiveChallenge(Type type)
         {
             try
@@ -654,7 +654,7 @@ namespace AutoSolver
         {
             _lenOn = false;
             // The root mask allows every bit.
-            _lenMask[0] = -1;
+            _lenMask[0] = AllLengths;
             _numMask = null;
             try
             {
@@ -675,10 +675,10 @@ namespace AutoSolver
                     bool varies = false;
                     // Starts run 0-24 and ends run s+1 to 25, so m[25] stays 0 and only bits 1-25
                     // are used. For s = 23, `all` holds bits 24 and 25.
-                    for (int s = 0; s < 25; s++)
+                    for (int s = 0; s < MaxLen; s++)
                     {
                         int bits = 0;
-                        for (int e = s + 1; e <= 25; e++)
+                        for (int e = s + 1; e <= MaxLen; e++)
                         {
                             bool ok = false;
                             // A check that throws counts as accepted, so a failure never removes a
@@ -687,7 +687,7 @@ namespace AutoSolver
                             if (ok) bits |= 1 << e;
                         }
                         m[s] = bits;
-                        int all = 0; for (int e = s + 1; e <= 25; e++) all |= 1 << e;
+                        int all = 0; for (int e = s + 1; e <= MaxLen; e++) all |= 1 << e;
                         // Any start whose accepted ends differ from the full range marks the tile
                         // as position-dependent.
                         if (bits != all) varies = true;
@@ -734,7 +734,7 @@ namespace AutoSolver
         {
             int i;
             // False when stretching is off, pos is outside 0-25, or the tile is unknown.
-            if (_stretch <= 0 || pos < 0 || pos > 25 || t == null || !_index.TryGetValue(t, out i) || i >= _tStr.Length) return false;
+            if (_stretch <= 0 || pos < 0 || pos > MaxLen || t == null || !_index.TryGetValue(t, out i) || i >= _tStr.Length) return false;
             return Dropped(pos, i);
         }
 
