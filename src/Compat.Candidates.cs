@@ -570,8 +570,8 @@ namespace AutoSolver
         /// <summary>
         /// The game's own score for this path.
         /// </summary>
-        public static long ExactScore(object state, System.Collections.Generic.List<Tile> tiles,
-            System.Collections.Generic.List<TileSelection> sels, System.Collections.Generic.List<string> words)
+        public static long ExactScore(object state, List<Tile> tiles,
+            List<TileSelection> sels, List<string> words)
         {
             // The cache also holds Int64.MinValue for invalid paths, so a rejected path is not
             // scored again.
@@ -580,8 +580,7 @@ namespace AutoSolver
             if (_exactCache != null && _exactCache.TryGetValue(key, out cached)) return cached;
             // Once the exact scorer has used up its time budget, fall back to the estimate.
             if (_exactMs >= ExactBudgetMs) { _exactFallbacks++; return Estimate(state, tiles, sels, words); }
-            bool valid;
-            long score = ExactCore(state, tiles, sels, words, out valid);
+            long score = ExactCore(state, tiles, sels, words, out _);
             // Whatever ExactCore returns is cached, including the estimate it falls back to when
             // scoring fails. A budget fallback from the line above is not cached.
             if (_exactCache != null) _exactCache[key] = score;
@@ -589,8 +588,8 @@ namespace AutoSolver
         }
 
         /// <summary>The game's score for this path. Invalid paths score Int64.MinValue.</summary>
-        private static long ExactCore(object state, System.Collections.Generic.List<Tile> tiles,
-            System.Collections.Generic.List<TileSelection> sels, System.Collections.Generic.List<string> words,
+        private static long ExactCore(object state, List<Tile> tiles,
+            List<TileSelection> sels, List<string> words,
             out bool valid)
         {
             // _wsw times the whole call for the per-step breakdown in _lastValMs, _lastCalcMs and
@@ -691,8 +690,8 @@ namespace AutoSolver
         /// The game's own FastScore, raised by the Gold Star, powered-wire, Flashlight and
         /// Mischievous Imp multipliers where they apply. Used whenever the exact scorer is unavailable.
         /// </summary>
-        private static long Estimate(object state, System.Collections.Generic.List<Tile> tiles,
-            System.Collections.Generic.List<TileSelection> sels, System.Collections.Generic.List<string> words)
+        private static long Estimate(object state, List<Tile> tiles,
+            List<TileSelection> sels, List<string> words)
         {
             try
             {
@@ -772,7 +771,7 @@ namespace AutoSolver
                 + "); continuing with the words found so far. Where: " + st.Replace("\n", " | "));
         }
 
-        private static int SpecialTiles(System.Collections.Generic.List<Tile> tiles)
+        private static int SpecialTiles(List<Tile> tiles)
         {
             // Counts the tiles whose glyph is neither WILDCARD nor BLANK. A tile whose glyph
             // cannot be read is not counted.
@@ -809,15 +808,15 @@ namespace AutoSolver
             _sumValMs = 0; _sumCalcMs = 0; _sumRestMs = 0; _paceUntil = 0;
             _fastChecks = 0; _fastMisses = 0;
             _slowHadSpecial = false; _slowHadPlain = false; _slowCapped = false;
-            _exactCache = new System.Collections.Generic.Dictionary<string, long>();
-            _seenPaths = new System.Collections.Generic.HashSet<string>();
+            _exactCache = new Dictionary<string, long>();
+            _seenPaths = new HashSet<string>();
             _bestIdx.Clear(); _bestRank.Clear(); _poweredScored = 0; _bestPoweredIdx = -1; _bestPoweredRank = 0; _bestPoweredScore = 0;
             // The Two Wrongs challenge is read once here, so the sign used for estimates stays
             // fixed for the whole search.
             _twoWrongs = ActiveChallenge(typeof(TwoWrongs)) != null;
         }
-        public static long DeferEstimate(object state, System.Collections.Generic.List<Tile> tiles,
-            System.Collections.Generic.List<TileSelection> sels, System.Collections.Generic.List<string> words)
+        public static long DeferEstimate(object state, List<Tile> tiles,
+            List<TileSelection> sels, List<string> words)
         {
             // The state is kept so BackfillEstimates can call Estimate later without being passed
             // a state.
@@ -856,8 +855,8 @@ namespace AutoSolver
             }
         }
 
-        public static long Collect(long estimate, System.Collections.Generic.List<Tile> tiles,
-            System.Collections.Generic.List<TileSelection> sels, System.Collections.Generic.List<string> words)
+        public static long Collect(long estimate, List<Tile> tiles,
+            List<TileSelection> sels, List<string> words)
         {
             try
             {

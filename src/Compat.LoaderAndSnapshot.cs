@@ -570,7 +570,7 @@ namespace AutoSolver
 
         private static void CaptureContents(object v, int depth)
         {
-            var col0 = v as System.Collections.ICollection;
+            var col0 = v as ICollection;
             // Collections larger than MaxCollection are neither copied nor walked, which bounds
             // the snapshot's size; their contents are then outside the snapshot.
             if (col0 != null && col0.Count > MaxCollection) return;

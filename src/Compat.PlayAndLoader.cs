@@ -54,8 +54,7 @@ namespace AutoSolver
 						if (_exactCache != null && _exactCache.TryGetValue(tk, out p)) ok = p != long.MinValue;
 						else
 						{
-							List<TileSelection> dummy;
-							p = Compat.ExactPlan(state, ct, _cSels[widx], _cWords[widx], trial, out ok, out dummy, out xw);
+							p = ExactPlan(state, ct, _cSels[widx], _cWords[widx], trial, out ok, out _, out xw);
 							if (_exactCache != null) _exactCache[tk] = p;
 							_subTried++;
 						}
@@ -67,7 +66,7 @@ namespace AutoSolver
 				if (bestPos >= 0)
 				{
 					_gPlan[bestPos] = bestC; _gRank = bestR;
-					Compat.ConsiderPlan(ct, _gPlan, bestR, bestW ?? (_cWords[widx].Count > 0 ? _cWords[widx][0] : ""));
+					ConsiderPlan(ct, _gPlan, bestR, bestW ?? (_cWords[widx].Count > 0 ? _cWords[widx][0] : ""));
 					if (PlanCount(_gPlan) < _cons.Count) continue;   // another placement -> keep going
 				}
 				_subNext++; _gCand = -1;
@@ -80,7 +79,7 @@ namespace AutoSolver
 				// stopped by the cap; fall through and use what we've got
 			}
 			_subDone = true;
-			Compat.Log("tried " + _subTried + " consumable placements on the best words in " + _subMs + "ms"
+			Log("tried " + _subTried + " consumable placements on the best words in " + _subMs + "ms"
 				+ (!stopped ? "" : " (stopped at the " + (SubCapMsV() / 1000) + "s cap)")
 				+ (_bestPlanTiles == null ? "; none beat the plain words" : "; best play with consumables uses " + PlanCount(_bestPlanPlan) + " and scores " + _bestPlanRank) + ".");
 			return true;
@@ -225,7 +224,7 @@ namespace AutoSolver
 		public static void PlayClick(TileSelectionManager tsm, Tile tile, List<Tile> all)
 		{
 			int before = SelCount(tsm);
-			tsm.TileClickedCallback(tile, false, (GridData)null);
+			tsm.TileClickedCallback(tile, false, null);
 			int after = SelCount(tsm);
 			if (after > before) return;
 			int idx = all != null ? all.IndexOf(tile) : -1;
@@ -238,7 +237,7 @@ namespace AutoSolver
 				for (int i = 0; i <= idx; i++)
 				{
 					int pre = SelCount(tsm);
-					tsm.TileClickedCallback(all[i], false, (GridData)null);
+					tsm.TileClickedCallback(all[i], false, null);
 					if (SelCount(tsm) <= pre)
 					{
 						Log("replay stopped at tile " + (i + 1) + " of " + total + " ('" + SafeStr(all[i]) + "'); the game won't accept this path. Word was: " + WordOf(all) + ".");

@@ -112,7 +112,7 @@ namespace AutoSolver
             // gives 4000ms and a 2s setting gives 2000ms.
             if (_strong) return Math.Min(_tPowSec, 4) * 1000L;
             // Unlimited uses the same large long value as the other phase caps.
-            return _tUnlimited ? (long)0x1FFFFFFFFFFFFFFFL : _tPowSec * 1000L;
+            return _tUnlimited ? 0x1FFFFFFFFFFFFFFFL : _tPowSec * 1000L;
         }
 
         /// <summary>Per-phase deadline for exact scoring and for no-bonus free wildcards.</summary>
@@ -130,7 +130,7 @@ namespace AutoSolver
                 return Math.Max(1, _exactStopAt);
             }
             // The scoring setting is clamped to 5-120s, so 15 gives 15000ms.
-            return _tUnlimited ? (long)0x1FFFFFFFFFFFFFFFL : _tScoreSec * 1000L;
+            return _tUnlimited ? 0x1FFFFFFFFFFFFFFFL : _tScoreSec * 1000L;
         }
 
         /// <summary>Time allowed trying your consumable tiles (0 when stopping).</summary>
@@ -139,7 +139,7 @@ namespace AutoSolver
             // Same shape as PowCapMsV without the _strong limit; 0 consumable seconds skips the
             // phase.
             if (Stopping() || _tConsSec <= 0) return 0;
-            return _tUnlimited ? (long)0x1FFFFFFFFFFFFFFFL : _tConsSec * 1000L;
+            return _tUnlimited ? 0x1FFFFFFFFFFFFFFFL : _tConsSec * 1000L;
         }
 
         /// <summary>

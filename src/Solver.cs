@@ -48,13 +48,13 @@ namespace AutoSolver
 
         // ---- word trie snapshot ---------------------------------------------------
 
-        private static System.Collections.Generic.List<int[]> _trieChildren;
+        private static List<int[]> _trieChildren;
 
         /// <summary>
         /// Per-node flag in the finished trie, indexed like _trieChildren; StepSearch reads it to
         /// tell whether the path so far spells a whole word.
         /// </summary>
-        private static System.Collections.Generic.List<bool> _trieIsWord;
+        private static List<bool> _trieIsWord;
 
         // StepTrieBuild's staged work lives in this class (rather than per-call stack
         // locals) so the word walk can be split across budget slices.
@@ -70,7 +70,7 @@ namespace AutoSolver
         /// Word list gathered on the first slice of a build; non-null means a build is in progress,
         /// and it is set back to null when the build finishes or the listing fails.
         /// </summary>
-        private static System.Collections.Generic.List<string> _trieBuildWords;
+        private static List<string> _trieBuildWords;
 
         /// <summary>
         /// Next word to insert; it survives between slices so a build resumes where the last slice
@@ -82,12 +82,12 @@ namespace AutoSolver
         /// Child table under construction: one 26-entry array per node, node 0 the root, and -1 for
         /// no child.
         /// </summary>
-        private static System.Collections.Generic.List<int[]> _trieBuildChildren;
+        private static List<int[]> _trieBuildChildren;
 
         /// <summary>
         /// Word-end flags under construction, kept the same length as _trieBuildChildren.
         /// </summary>
-        private static System.Collections.Generic.List<bool> _trieBuildIsWord;
+        private static List<bool> _trieBuildIsWord;
 
         /// <summary>
         /// Counts distinct word-end nodes, so duplicate words and words that differ only in skipped
@@ -1141,7 +1141,7 @@ namespace AutoSolver
             // Each call is one slice. The loop pops or pushes one frame per pass, and every exit
             // adds this slice's time to WorkMs.
             Compat.SearchSliceBegin();
-            var sliceClock = System.Diagnostics.Stopwatch.StartNew();
+            var sliceClock = Stopwatch.StartNew();
             var checks = 0;
             while (true) {
                 // The clock is read only on every fourth pass; a slice can overrun budgetMs by up
@@ -1277,7 +1277,7 @@ namespace AutoSolver
         /// node) when the tile's own table is empty; otherwise the shared per-tile
         /// table.
         /// </summary>
-        private static System.Collections.Generic.List<string> OptionsFor(SearchState state, int tileIdx, int pos, int trieNode)
+        private static List<string> OptionsFor(SearchState state, int tileIdx, int pos, int trieNode)
         {
             if (!Compat.LowOk(pos, state.TileInfos[tileIdx].Tile)) return _emptyOptions;
             if (Compat.StretchDrop(pos, state.TileInfos[tileIdx].Tile)) return Compat.DropOptions();
@@ -1465,7 +1465,7 @@ namespace AutoSolver
             var vocab = Vocabulary.ActiveLanguageVocabulary;
             if (vocab == null) return false;
             if (_trieBuilt && _rootLanguage == vocab.Language) return true;
-            var sliceClock = System.Diagnostics.Stopwatch.StartNew();
+            var sliceClock = Stopwatch.StartNew();
 
             if (_trieBuildWords == null)
             {
