@@ -888,7 +888,7 @@ namespace AutoSolver
                 _cEst.Add(has ? (_twoWrongs ? -estimate : estimate) : 0);
                 // Amortized pruning: keep the list from growing huge on boards with very
                 // many legal words, so memory and per-path cost stay bounded.
-                if (_cTiles.Count >= MaxCollectV() * 2) { BackfillEstimates(int.MaxValue); Prune(MaxCollectV()); }
+                if (_cTiles.Count >= MaxCollect() * 2) { BackfillEstimates(int.MaxValue); Prune(MaxCollect()); }
             }
             catch (Exception) { }
             return estimate;

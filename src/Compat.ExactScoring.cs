@@ -142,10 +142,10 @@ namespace AutoSolver
                     _phaseStarted = true;
                     // Pruning needs an estimate for every candidate, so all missing estimates are
                     // filled in first with no limit.
-                    if (_cTiles.Count > MaxCollectV())
+                    if (_cTiles.Count > MaxCollect())
                     {
                         BackfillEstimates(int.MaxValue);
-                        Prune(MaxCollectV());
+                        Prune(MaxCollect());
                     }
                     bool allEst = true;
                     for (int i = 0; i < _cHasEst.Count && allEst; i++) if (!_cHasEst[i]) allEst = false;
@@ -209,7 +209,7 @@ namespace AutoSolver
                         // re-ranked.
                         double usPer = (double)now / Math.Max(1, _phaseScored + _phaseInvalid);
                         double proj = usPer * (_order.Length - _next);
-                        if (now + proj > ExactPhaseCapMsV() * 0.9)
+                        if (now + proj > ExactPhaseCapMs() * 0.9)
                         {
                             // Time so far is added to _phaseMs before StepRanking resets the
                             // shared stopwatch. The ranking gets what is left of this call's
@@ -222,7 +222,7 @@ namespace AutoSolver
                     // The per-call budget only pauses scoring; the phase cap below ends it, and
                     // the unscored rest is reported in the summary.
                     if (_slice.ElapsedMilliseconds >= budgetMs) break;
-                    if (_phaseMs + _slice.ElapsedMilliseconds >= ExactPhaseCapMsV()) { _phaseCapped = true; break; }
+                    if (_phaseMs + _slice.ElapsedMilliseconds >= ExactPhaseCapMs()) { _phaseCapped = true; break; }
                     int idx = _order[_next++];
 
                     // A score is remembered per (word, which tiles were replaced), never per
@@ -341,7 +341,7 @@ namespace AutoSolver
                 + (_skippedSlow > 0 ? ", " + _skippedSlow + " more of that kind skipped to stop the stutter" : "")
                 + (_slowCapped ? ", stopped early because every word was slow to score" : "")
                 + ((_fastChecks + _fastMisses) > 0 ? ", " + _fastChecks + " quick word checks" + (_fastMisses > 0 ? " (" + _fastMisses + " turned down by the game's rules)" : "") : "")
-                + (_phaseCapped && _order != null ? ", stopped at the " + (ExactPhaseCapMsV() / 1000) + "s cap with " + (_order.Length - _next) + " lower-estimate words unscored" : "")
+                + (_phaseCapped && _order != null ? ", stopped at the " + (ExactPhaseCapMs() / 1000) + "s cap with " + (_order.Length - _next) + " lower-estimate words unscored" : "")
                 + ".");
             if (_gridHasWire)
             {
@@ -628,7 +628,7 @@ namespace AutoSolver
             }
             // The number of wildcard substitutions the search may make is the wildcard count,
             // bounded by the configured limit.
-            _wildCap = Math.Min(wildCount, MaxWildInSearchV());
+            _wildCap = Math.Min(wildCount, MaxWildInSearch());
             Log("you have " + _cons.Count + " consumable tile(s); " + add + " grid tiles can take one" + (wildCount > 0 ? "; " + wildCount + " work as wildcards, so the search may use one in any word." : "."));
         }
 

@@ -27,7 +27,7 @@ namespace AutoSolver
 			while (_subNext < _subQueue.Count)
 			{
 				if (_subSlice.ElapsedMilliseconds >= budgetMs) break;
-				if (_subMs + _subSlice.ElapsedMilliseconds >= SubCapMsV()) { stopped = true; break; }
+				if (_subMs + _subSlice.ElapsedMilliseconds >= SubCapMs()) { stopped = true; break; }
 				int widx = _subQueue[_subNext][0];
 				List<Tile> ct = _cTiles[widx];
 				if (_gCand != widx)
@@ -80,7 +80,7 @@ namespace AutoSolver
 			}
 			_subDone = true;
 			Log("tried " + _subTried + " consumable placements on the best words in " + _subMs + "ms"
-				+ (!stopped ? "" : " (stopped at the " + (SubCapMsV() / 1000) + "s cap)")
+				+ (!stopped ? "" : " (stopped at the " + (SubCapMs() / 1000) + "s cap)")
 				+ (_bestPlanTiles == null ? "; none beat the plain words" : "; best play with consumables uses " + PlanCount(_bestPlanPlan) + " and scores " + _bestPlanRank) + ".");
 			return true;
 		}

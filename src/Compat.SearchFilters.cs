@@ -54,10 +54,10 @@ namespace AutoSolver
                 Type t = typeof(Compat).Assembly.GetType("AutoSolver.Solver");
                 FieldInfo ti = t.GetField("_trieIsWord",
                     BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic);
-                _tw = (List<bool>)ti.GetValue(null);
+                _trieIsWord = (List<bool>)ti.GetValue(null);
                 // Without the packed trie or the word-end flags no lowercase word can be checked,
                 // so tracking stays off.
-                if (_cMask == null || _tw == null || _tw.Count == 0) return;
+                if (_cMask == null || _trieIsWord == null || _trieIsWord.Count == 0) return;
 
                 int n = _tiles.Count;
                 int found = 0;
@@ -262,7 +262,7 @@ namespace AutoSolver
             _lastInSlice = 0L;
             _startAt = 0L;
             // Until FairStartBegins computes a share, a start may use the whole search cap.
-            _shareMs = SearchCapMsV();
+            _shareMs = SearchCapMs();
             _startsBegun = 0;
             _startsCut = 0;
             _fairTick = 0;
@@ -338,7 +338,7 @@ namespace AutoSolver
                 else _started[w] = true;
             }
             // The remaining budget is the cap minus the active time already spent, floored at 0.
-            long budget = Math.Max(0L, SearchCapMsV() - now);
+            long budget = Math.Max(0L, SearchCapMs() - now);
             int left = Math.Max(wMax, _weightLeft);
             // A first-time start gets budget*weight/left. With budget 8000, wMax 4 and left 16
             // that is 2000ms. A repeat pass gets budget/25. Both are floored at 60ms.
@@ -364,7 +364,7 @@ namespace AutoSolver
         }
 
         // Finds words powered through a wire, in slices of at most budgetMs
-        // per call and PowCapMsV() in all. Word lengths go from the longest
+        // per call and PowCapMs() in all. Word lengths go from the longest
         // down to 3; each start tile's candidate words are tried in turn, and
         // a word with too many search steps is dropped. false when the slice
         // ran out before the search finished.
@@ -401,7 +401,7 @@ namespace AutoSolver
                             // Returning false here keeps the position, and the finally block still
                             // adds this slice's time to _powMs.
                             if (_powSlice.ElapsedMilliseconds >= budgetMs) return false;
-                            if (_powMs + _powSlice.ElapsedMilliseconds >= PowCapMsV())
+                            if (_powMs + _powSlice.ElapsedMilliseconds >= PowCapMs())
                             { capped = true; break; }     // publish what we have now
                             // Logs the first three words and then every 50th, to keep the record
                             // short.
@@ -437,7 +437,7 @@ namespace AutoSolver
             Log("powered-word search: tried " + _powTried + " words from " + _powJobs.Count
                 + " power-source tiles" + (_powWildStarts > 0 ? " (" + _powWildStarts + " of them ? tiles)" : "")
                 + " in " + _powMs + "ms" + (!capped ? ""
-                : ", down to " + _powLen + "-letter words (stopped at the " + PowCapMsV() / 1000
+                : ", down to " + _powLen + "-letter words (stopped at the " + PowCapMs() / 1000
                 + "s cap)") + "; found " + _powFound + " new powered words"
                 + (_powDropped > 0 ? " (" + _powDropped + " words with too many possible paths were skipped)" : "")
                 + ".");
@@ -675,7 +675,7 @@ namespace AutoSolver
             if ((_powWordNodes & 31) == 0)
             {
                 long ms = _powSlice.ElapsedMilliseconds;
-                if (ms >= _powBudgetNow + 120 || _powMs + ms >= PowCapMsV()) { _powAbort = true; return; }
+                if (ms >= _powBudgetNow + 120 || _powMs + ms >= PowCapMs()) { _powAbort = true; return; }
             }
             if (j == word.Length)
             {
@@ -1010,7 +1010,7 @@ namespace AutoSolver
             int s = _low[len];
             if (s == 0 || s == -2) return true;          // no lowercase rule / unknown
             if (s < 0) return false;                      // dead end
-            return s < _tw.Count && _tw[s];               // only a node that ends a word
+            return s < _trieIsWord.Count && _trieIsWord[s];               // only a node that ends a word
         }
 
         // Multiplies up the player's Gold Star items once, in the turn setup.

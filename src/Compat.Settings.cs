@@ -94,7 +94,7 @@ namespace AutoSolver
         }
 
         /// <summary>Time cap for the word-finding search (0 when stopping).</summary>
-        public static int SearchCapMsV()
+        public static int SearchCapMs()
         {
             // Checked first, so a stop overrides even unlimited time.
             if (Stopping()) return 0;
@@ -104,7 +104,7 @@ namespace AutoSolver
         }
 
         /// <summary>Extra time the distinct-wire-word search is allowed (0 when stopping).</summary>
-        private static long PowCapMsV()
+        private static long PowCapMs()
         {
             // A wire setting of 0 turns this phase off whatever the unlimited setting says.
             if (Stopping() || _tPowSec <= 0) return 0;
@@ -116,7 +116,7 @@ namespace AutoSolver
         }
 
         /// <summary>Per-phase deadline for exact scoring and for no-bonus free wildcards.</summary>
-        private static long ExactPhaseCapMsV()
+        private static long ExactPhaseCapMs()
         {
             if (Stopping())
             {
@@ -134,9 +134,9 @@ namespace AutoSolver
         }
 
         /// <summary>Time allowed trying your consumable tiles (0 when stopping).</summary>
-        private static long SubCapMsV()
+        private static long SubCapMs()
         {
-            // Same shape as PowCapMsV without the _strong limit; 0 consumable seconds skips the
+            // Same shape as PowCapMs without the _strong limit; 0 consumable seconds skips the
             // phase.
             if (Stopping() || _tConsSec <= 0) return 0;
             return _tUnlimited ? 0x1FFFFFFFFFFFFFFFL : _tConsSec * 1000L;
@@ -145,11 +145,11 @@ namespace AutoSolver
         /// <summary>
         /// Already clamped to 1000-50000 by ReadTuning.
         /// </summary>
-        private static int MaxCollectV() { return _tMaxWords; }
+        private static int MaxCollect() { return _tMaxWords; }
         /// <summary>
         /// Clamped to 0-2 by ReadTuning.
         /// </summary>
-        private static int MaxWildInSearchV() { return _tWild; }
+        private static int MaxWildInSearch() { return _tWild; }
 
         /// <summary>
         /// Milliseconds of solving per frame, clamped to 2-25.
@@ -734,7 +734,7 @@ namespace AutoSolver
         {
             int i;
             // False when stretching is off, pos is outside 0-25, or the tile is unknown.
-            if (_stretch <= 0 || pos < 0 || pos > MaxLen || t == null || !_index.TryGetValue(t, out i) || i >= _tStr.Length) return false;
+            if (_stretch <= 0 || pos < 0 || pos > MaxLen || t == null || !_index.TryGetValue(t, out i) || i >= _tileStr.Length) return false;
             return Dropped(pos, i);
         }
 
@@ -769,13 +769,13 @@ namespace AutoSolver
             _stretch = LlongLevel("Llong.Unlocks.Spaghetti") + LlongLevel("Llong.Unlocks.YoYo");
             if (_stretch <= 0) { _stretch = 0; return; }
             int n = _tiles.Count;
-            _tStr = new string[n]; _tLowCase = new bool[n];
+            _tileStr = new string[n]; _tileLowCase = new bool[n];
             for (int i = 0; i < n; i++)
             {
                 // Cached per tile index so Dropped compares strings without calling into the game;
                 // a failure leaves null, which never drops.
-                try { _tStr[i] = _tiles[i].GetStringRepresentation(false); } catch (Exception) { _tStr[i] = null; }
-                try { _tLowCase[i] = _tiles[i].IsLowerCase; } catch (Exception) { }
+                try { _tileStr[i] = _tiles[i].GetStringRepresentation(false); } catch (Exception) { _tileStr[i] = null; }
+                try { _tileLowCase[i] = _tiles[i].IsLowerCase; } catch (Exception) { }
             }
             // Position masks count unfolded positions, which stop matching once repeats fold, so
             // they are switched off.
@@ -785,12 +785,12 @@ namespace AutoSolver
 
         private static bool Dropped(int pos, int i)
         {
-            if (_tStr[i] == null) return false;
-            string s = _tStr[i];
+            if (_tileStr[i] == null) return false;
+            string s = _tileStr[i];
             // Lowercase and uppercase tiles keep separate tracks, so a tile is compared only with
             // the last tile of its own case. A repeat drops while its run is below _stretch: with
             // _stretch 1, LLLL keeps the first and third L and drops the second and fourth.
-            if (_tLowCase[i]) return _loLast[pos] != null && _loLast[pos] == s && _loRun[pos] < _stretch;
+            if (_tileLowCase[i]) return _loLast[pos] != null && _loLast[pos] == s && _loRun[pos] < _stretch;
             return _upLast[pos] != null && _upLast[pos] == s && _upRun[pos] < _stretch;
         }
 
@@ -812,20 +812,20 @@ namespace AutoSolver
             _kept[depth + 1] = _kept[depth] + 1;
             int i;
             // An unknown tile clears only the uppercase track and counts as kept.
-            if (t == null || !_index.TryGetValue(t, out i) || i >= _tStr.Length) { _upLast[depth + 1] = null; _upRun[depth + 1] = 0; return false; }
+            if (t == null || !_index.TryGetValue(t, out i) || i >= _tileStr.Length) { _upLast[depth + 1] = null; _upRun[depth + 1] = 0; return false; }
             bool drop = Dropped(depth, i);
             // A dropped tile leaves the kept count where it was.
             if (drop) _kept[depth + 1] = _kept[depth];
-            if (_tLowCase[i])
+            if (_tileLowCase[i])
             {
                 // A kept tile restarts the run for its case at 0; a dropped one extends it by one.
                 _loRun[depth + 1] = drop ? _loRun[depth] + 1 : 0;
-                _loLast[depth + 1] = _tStr[i];
+                _loLast[depth + 1] = _tileStr[i];
             }
             else
             {
                 _upRun[depth + 1] = drop ? _upRun[depth] + 1 : 0;
-                _upLast[depth + 1] = _tStr[i];
+                _upLast[depth + 1] = _tileStr[i];
             }
             return drop;
         }

@@ -120,7 +120,7 @@ namespace AutoSolver
         static float _nextKeyRead;
 
         static List<int[]> _tc;
-        static List<bool> _tw;
+        static List<bool> _trieIsWord;
         static string[] _lowStr;
         static bool _lowOn;
         static float[] _numVal;
@@ -130,8 +130,8 @@ namespace AutoSolver
 
         const int AllLengths = -1;
         static int _stretch;
-        static string[] _tStr;
-        static bool[] _tLowCase;
+        static string[] _tileStr;
+        static bool[] _tileLowCase;
         static int[] _cMask;
         static int[] _cBase;
         static int[] _cKids;

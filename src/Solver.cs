@@ -326,7 +326,7 @@ namespace AutoSolver
             public int StartIndex;
 
             /// <summary>
-            /// Slice time added up across frames; it is compared against Compat.SearchCapMsV() so
+            /// Slice time added up across frames; it is compared against Compat.SearchCapMs() so
             /// the overall cap ignores time spent between frames.
             /// </summary>
             public long WorkMs;
@@ -1151,14 +1151,14 @@ namespace AutoSolver
                     state.WorkMs += sliceClock.ElapsedMilliseconds;
                     return false;             // sliced out: resume next tick
                 }
-                // The caps are the total slice time against Compat.SearchCapMsV() and Expansions
+                // The caps are the total slice time against Compat.SearchCapMs() and Expansions
                 // against MaxExpansions. Once Aborted is set, every later call goes straight to
                 // the exact step.
-                if (state.Aborted || state.WorkMs + sliceClock.ElapsedMilliseconds > Compat.SearchCapMsV() |
+                if (state.Aborted || state.WorkMs + sliceClock.ElapsedMilliseconds > Compat.SearchCapMs() |
                     state.Expansions > MaxExpansions)
                 {
                     state.Aborted = state.Aborted ||
-                        state.WorkMs + sliceClock.ElapsedMilliseconds > Compat.SearchCapMsV() |
+                        state.WorkMs + sliceClock.ElapsedMilliseconds > Compat.SearchCapMs() |
                         state.Expansions > MaxExpansions;
                     state.WorkMs += sliceClock.ElapsedMilliseconds;
                     return Compat.StepExact(state, budgetMs);
